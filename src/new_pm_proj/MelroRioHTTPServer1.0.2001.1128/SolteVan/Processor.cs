@@ -677,6 +677,9 @@ namespace SolteVan
 							return RootDir;
 						}
 					}
+					//nessun sito con quel virtual: l'url intero dal primo sito
+					RootDir=LocalList.GetSite(0).Root;
+					UrlForFile=Url;
 				}
 			}
 			catch
