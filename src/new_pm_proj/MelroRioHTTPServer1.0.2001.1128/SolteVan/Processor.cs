@@ -790,6 +790,7 @@ namespace SolteVan
 
 			//quindi se gli ipotetici dati da mandare in post non vanno trovati son ancora li in attesa di esser letti (ecchìè)
 			ReadByte();
+			CLength=2; //il corpo della risposta è solo il "\r\n" che segue
 			PrepareGETHEADResponse();
 			PutStringInSocket("\r\n");
 		}
