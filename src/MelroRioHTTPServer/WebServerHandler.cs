@@ -86,8 +86,7 @@ bool ris=false;
 Continue=false;
 try{
 if(!Stopped){ //first try to stop a process that has been started
-MainListProcess.StopListen();
-ListenerThread.Abort();
+MainListProcess.StopListen(); //the listener thread ends by itself once its socket is closed (Abort crashes Mono)
 ris=true;
 }
 

@@ -152,9 +152,7 @@ return 1;
 public void StopRemoteMonitorListenerAndServers(){
 if(this.ListenSocket!=null)
 ListenSocket.Close();
-if(this.MonitorListener!=null)
-MonitorListener.Abort();
-IsRemoteMonitorListenerRunning=false;
+IsRemoteMonitorListenerRunning=false; //the thread ends by itself: Abort crashes Mono
 //now the servers
 StopMonitorServers();
 Log.Add("Pool - Monitor Listener stoppedd",LogType.Info);
@@ -176,8 +174,8 @@ if(!IsRemoteMonitorListenerRunning){
 ThreadStart ts=new ThreadStart(RemoteMonitorListener);
 this.MonitorListener=new Thread(ts);
 this.MonitorListener.Name="MonitorListener Thread";
+IsRemoteMonitorListenerRunning=true; //before the thread, that loops while it is true
 MonitorListener.Start();
-IsRemoteMonitorListenerRunning=true;
 }
 
 }
