@@ -35,6 +35,7 @@ NewEntries.Clear();
 string text="";
 foreach(LogEntry le in ris)
 text+=DateTime.Now+" - "+le.Type+" - "+le.Msg+Environment.NewLine;
+if(ris.Count>0) //the Check threads call it every 2 seconds, mostly with nothing new
 lock(FileLock){
 StartLogger();
 FileInfo fi=new FileInfo(FileName);
