@@ -1,10 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -113,14 +115,18 @@ namespace SolteVan.Tests
 		{
 			using (TestServer t=new TestServer())
 			{
+				CultureInfo.DefaultThreadCurrentCulture=new CultureInfo("en-US"); // 12-hour times
 				string[] answers=Ask(t.Port,"GET /index.html HTTP/1.1\r\nConnection: keep-alive\r\n\r\n"
 					+"GET /sub/page.html HTTP/1.1\r\nConnection: keep-alive\r\n\r\n"
 					+"GET /two/pic.gif HTTP/1.1\r\n\r\n").Split(new string[]{"HTTP/1.1 "},StringSplitOptions.RemoveEmptyEntries);
+				CultureInfo.DefaultThreadCurrentCulture=null;
 				Assert.Equal(3,answers.Length);
 				Assert.StartsWith("200 OK",answers[0]);
 				foreach (string h in new string[]{"Content-Type: text/html","Content-Length: 17","Last-Modified: ","Date: ","Connection: Keep-Alive"})
 					Assert.Contains(h,answers[0]);
 				Assert.EndsWith("\r\n\r\n<p>main index</p>",answers[0]);
+				foreach (string h in new string[]{"Date","Last-Modified"})
+					Assert.Matches(h+": \\w{3}, \\d{2} \\w{3} \\d{4} \\d{2}:\\d{2}:\\d{2} GMT\r\n",answers[0]);
 				Assert.EndsWith("\r\n\r\n<p>sub page</p>",answers[1]);
 				Assert.Contains("Content-Type: image/gif",answers[2]);
 				Assert.Contains("Connection: Close",answers[2]);
@@ -171,6 +177,11 @@ namespace SolteVan.Tests
 				int bodyStart=r.IndexOf("\r\n\r\n")+4;
 				int length=int.Parse(Regex.Match(r,"Content-Length: (\\d+)").Groups[1].Value);
 				Assert.StartsWith("HTTP/1.1 200 OK",r.Substring(bodyStart+length));
+				File.WriteAllText(t.Dir+"/main/index.html","<p>main index</p>"); // the POST left the file closed
+				// a body of many receives is stored whole
+				string big=new string('a',700000);
+				Assert.StartsWith("HTTP/1.1 201 Created",Ask(t.Port,"POST /index.html HTTP/1.1\r\nContent-Length: "+big.Length+"\r\n\r\n"+big));
+				Assert.Equal(big,File.ReadAllText(t.Dir+"/main/index.htmlPOST.txt"));
 			}
 		}
 
@@ -179,13 +190,16 @@ namespace SolteVan.Tests
 		{
 			using (TestServer t=new TestServer())
 			{
-				string[,] cases={{"GET /missing.html HTTP/1.1","404 File not found"},{"DELETE /index.html HTTP/1.1","501 Not Implemented"},{"GET","400 Bad Request"}};
+				string[,] cases={{"GET /missing.html HTTP/1.1","404 File not found"},{"DELETE /index.html HTTP/1.1","501 Not Implemented"},{"GET","400 Bad Request"},
+					{"GET /../config.xml HTTP/1.1","400 Bad Request"},{"POST /../main HTTP/1.1\r\nContent-Length: 0","400 Bad Request"}};
 				for (int i=0;i<cases.GetLength(0);i++)
 				{
 					string r=Ask(t.Port,cases[i,0]+"\r\n\r\n");
 					Assert.StartsWith("HTTP/1.1 "+cases[i,1],r);
 					Assert.Contains("<h2>"+cases[i,1]+"</h2>",r);
 				}
+				Assert.False(File.Exists(t.Dir+"/mainPOST.txt"));
+				Assert.Contains("<font color=red>/&lt;b&gt;.html</font>",Ask(t.Port,"GET /%3Cb%3E.html HTTP/1.1\r\n\r\n"));
 			}
 		}
 

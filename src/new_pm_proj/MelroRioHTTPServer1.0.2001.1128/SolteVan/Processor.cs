@@ -187,6 +187,9 @@ namespace SolteVan
 					Url=t2.Substring(0,qMark);
 
 					RootDir=ChooseRoot();
+					//il file richiesto deve stare dentro la radice del sito
+					if (!Path.GetFullPath(RootDir+UrlForFile).StartsWith(Path.GetFullPath(RootDir+"/")))
+						throw new ArgumentException("Url outside the site root");
 					
 					Params=t2.Substring(qMark);
 
@@ -466,14 +469,19 @@ namespace SolteVan
 
 			while (toRead<0 && timeout>0)
 			{
-				temp=CurrentSocket.Receive(B,SocketFlags.None);
-				FileToStore.Write(B,0,temp);
-				toRead+=temp;
-
-				Thread.Sleep(100);
-				timeout--;
+				if (CurrentSocket.Available>0)
+				{
+					temp=CurrentSocket.Receive(B,SocketFlags.None);
+					FileToStore.Write(B,0,temp);
+					toRead+=temp;
+				}
+				else
+				{
+					Thread.Sleep(100);
+					timeout--;
+				}
 			}
-			if (timeout<1)
+			if (toRead<0)
 			{
 				try
 				{
@@ -549,7 +557,7 @@ namespace SolteVan
 		{
 			string msg="\r\n"; //header di scemenza senza \n\r non va nulla
 			msg+="<html>\n<head><title>Webhouse Http Server - "+Code+"</title></head>\n";
-			msg+="<body>\n<table cellspacing=15><tr><td><h1>Error</h1><h2>"+Code+"</h2><br><h4><font color=red>"+Url+"</font></h4><br></td></tr></table>\n<hr><br> Powered by <a href=http://webhouse.example>Webhouse Http Server</a>\n</body>\n</html>";
+			msg+="<body>\n<table cellspacing=15><tr><td><h1>Error</h1><h2>"+Code+"</h2><br><h4><font color=red>"+HttpUtility.HtmlEncode(Url)+"</font></h4><br></td></tr></table>\n<hr><br> Powered by <a href=http://webhouse.example>Webhouse Http Server</a>\n</body>\n</html>";
 			return msg;
 		}
 
@@ -791,7 +799,8 @@ namespace SolteVan
 			//quindi se gli ipotetici dati da mandare in post non vanno trovati son ancora li in attesa di esser letti (ecchìè)
 			ReadByte();
 			CLength=2; //il corpo della risposta è solo il "\r\n" che segue
-			PrepareGETHEADResponse();
+			if (PrepareGETHEADResponse())
+				FileToSend.Close();
 			PutStringInSocket("\r\n");
 		}
 
@@ -916,10 +925,10 @@ namespace SolteVan
 			DateTime unf=unformatted.ToUniversalTime();
 			string[] months={"Jan","Feb","Mar","Apr","May","Jun","Jul","Aug","Sep","Oct","Nov","Dec"};
 
-			string day=unf.DayOfWeek.ToString().Substring(0,3),date=unf.Day.ToString()
+			string day=unf.DayOfWeek.ToString().Substring(0,3),date=unf.Day.ToString("00")
 		
 			,month=months[unf.Month-1],year=unf.Year.ToString(),
-				hour=unf.ToLongTimeString();
+				hour=unf.ToString("HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture);
 			string toRet=day+", "+date+" "+month+" "+year+" "+hour.Replace(".",":")+" GMT";
 			
 			return toRet;
