@@ -253,6 +253,11 @@ namespace SolteVan.Tests
 				WaitFor(()=>Shows(lb,"200 OK HEAD /index.html"));
 				m.StopPollWebServer();
 				Assert.True(m.DisConnect());
+				RemoteMonitor noList=new RemoteMonitor(new IPEndPoint(IPAddress.Loopback,t.MonitorPort));
+				Assert.True(noList.Connect());
+				noList.StartPollWebServer();
+				noList.StopPollWebServer();
+				Assert.True(noList.DisConnect());
 			}
 		}
 

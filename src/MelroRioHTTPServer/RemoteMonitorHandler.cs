@@ -65,10 +65,17 @@ namespace SolteVan
 				}
 				Thread.Sleep(2000);
 			}
-			if(conta_run<1)
-				this.RemoteMonitor.Send(this.CurrentEncoding.GetBytes(Framing.IncapsulaMSG(MSGTag.StopHandlers)));
+			try
+			{
+				if(conta_run<1)
+					this.RemoteMonitor.Send(this.CurrentEncoding.GetBytes(Framing.IncapsulaMSG(MSGTag.StopHandlers)));
+				this.RemoteMonitor.Shutdown(SocketShutdown.Both);
+			}
+			catch
+			{
+				//il monitor se ne è già andato
+			}
 			IsRunning=false;
-			this.RemoteMonitor.Shutdown(SocketShutdown.Both);
 			this.RemoteMonitor.Close();
 		}
 

@@ -109,20 +109,28 @@ RequestsForEachConnection=(float)Processor.GetProcessedRequests/(float)Processor
 //moving new infos on store array
 ArrayList AInfo=MainListProcess.GetAndClearDebugInfoLog();
 
+lock(RemoteInfoStore){ //the monitor threads read and clear it
 RemoteInfoStore.AddRange(AInfo); //for remote monitoring
 
 //trying to limit RemoteInfoStore array
 if(RemoteInfoStore.Count>10000)
 RemoteInfoStore.RemoveRange(0,RemoteInfoStore.Count-10000);
+}
 
 if(UpdateInfo){
 try{
 ListBox LBControl=Info as ListBox;
+MethodInvoker show=delegate{ //in the thread of the control, without waiting for it
 foreach(LogEntry st in AInfo)
 LBControl.Items.Add(st.Msg);
 if(AInfo.Count != 0)
 LBControl.SetSelected(LBControl.Items.Count-1,true);
 LBControl.Update();
+};
+if(LBControl.InvokeRequired)
+LBControl.BeginInvoke(show);
+else
+show();
 }catch{
 MessageBox.Show("Unable to refresh Info control, only file logs available in "+root+"/log/");
 UpdateInfo=false;
@@ -156,11 +164,13 @@ return GetInfoStore(LogType.ExtendedInfo);
 
 public ArrayList GetInfoStore(string logType){
 ArrayList tmpAL=new ArrayList();
+lock(RemoteInfoStore){
 foreach(LogEntry le in RemoteInfoStore) {
 if(IsToConsider(le.Type,logType))
 tmpAL.Add(le.Msg);
 }
 RemoteInfoStore.Clear();
+}
 return tmpAL;
 }
 

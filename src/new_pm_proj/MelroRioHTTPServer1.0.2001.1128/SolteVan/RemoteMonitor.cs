@@ -37,7 +37,7 @@ namespace SolteVan
 		}
 
 		public RemoteMonitor(System.Net.IPEndPoint e)
-			:this(e,null)		
+			:this(e,new ListBox())		
 		{}
 
 		public bool Connect()
@@ -98,21 +98,28 @@ namespace SolteVan
 							Received.Add(k);
 				}
 				
-				//controlla gli ultimi messaggi arrivati
-				foreach (string k in Received)
+				//controlla gli ultimi messaggi arrivati, nel thread del ListBox
+				MethodInvoker show=delegate
 				{
-					ControlToRefresh.Items.Add(k);
-					if (MSGTag.StopHandlers==k)
+					foreach (string k in Received)
 					{
-						ControlToRefresh.Items.Add(DateTime.Now.ToString()+" - Received Server timeout message for inactivity. Please reconnect if desired");
-						StopPollWebServer();
+						ControlToRefresh.Items.Add(k);
+						if (MSGTag.StopHandlers==k)
+						{
+							ControlToRefresh.Items.Add(DateTime.Now.ToString()+" - Received Server timeout message for inactivity. Please reconnect if desired");
+							StopPollWebServer();
+						}
 					}
-				}
-				//ScrollLastMessage
-				ControlToRefresh.SelectedIndex=ControlToRefresh.Items.Count-1;
+					//ScrollLastMessage
+					ControlToRefresh.SelectedIndex=ControlToRefresh.Items.Count-1;
 
-				ControlToRefresh.Refresh();
-				Received.Clear();
+					ControlToRefresh.Refresh();
+					Received.Clear();
+				};
+				if (ControlToRefresh.InvokeRequired)
+					ControlToRefresh.Invoke(show);
+				else
+					show();
 				Thread.Sleep(2000);
 			}
 		}
