@@ -299,8 +299,9 @@ namespace SolteVan.Tests
 			using (TcpClient c=new TcpClient("127.0.0.1",((IPEndPoint)l.LocalEndpoint).Port))
 			using (Socket s=l.AcceptSocket())
 			{
-				byte[] b=Encoding.UTF8.GetBytes("GET / HTTP/1.1\r\nHost: a\r\n\r\nbody");
+				byte[] b=Encoding.UTF8.GetBytes("GET / HTTP/1.1\r\n"),rest=Encoding.UTF8.GetBytes("Host: a\r\n\r\n"+new string('b',10000));
 				c.GetStream().Write(b,0,b.Length);
+				Task.Delay(300).ContinueWith(d=>c.GetStream().Write(rest,0,rest.Length)); // the header in two receives
 				Assert.Equal("GET / HTTP/1.1\r\nHost: a\r\n\r\n",new StreamParser(s,8000).GetRequestString());
 			}
 			l.Stop();

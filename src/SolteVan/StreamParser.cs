@@ -36,14 +36,15 @@ namespace SolteVan
 	    int i = TimeOut;
 
 	    // see, if what we have in the Offal is the end
+	    HeadersString = "";
 	    ScanBuffer4Headers(Offal   , Offal.GetLength(0));
 	    
 	    // Guess that's not enough!
 	    while ((!(EndOfStream=HeadersString.EndsWith("\n\r\n")))&&(i>0))
 	    {
-		// keep reading as long as data is available,
+		// keep reading as long as data is available and the headers go on,
 		// then wait a bit before checking again
-		while ((CurrentSocket.Available>0))
+		while ((CurrentSocket.Available>0) && !HeadersString.EndsWith("\n\r\n"))
 		{
 		    len = CurrentSocket.Receive(recBytes, 0);
 		    ScanBuffer4Headers(recBytes, len);
@@ -68,11 +69,10 @@ namespace SolteVan
 
         private void ScanBuffer4Headers(byte[] recBytes, int len)
         {
-	    HeadersString = "";
-
+	    // each chunk adds to the headers read so far
 	    int HeaderEnd = FindHeaderEnd(recBytes, len);
 	    int BufferPointer = (HeaderEnd < 0) ? len : HeaderEnd;
-	    HeadersString = CurrentEncoding.GetString(recBytes, 0, BufferPointer);
+	    HeadersString += CurrentEncoding.GetString(recBytes, 0, BufferPointer);
 
 	    if (HeaderEnd >= 0)
 	    {
