@@ -929,7 +929,7 @@ namespace SolteVan
 		
 			,month=months[unf.Month-1],year=unf.Year.ToString(),
 				hour=unf.ToString("HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture);
-			string toRet=day+", "+date+" "+month+" "+year+" "+hour.Replace(".",":")+" GMT";
+			string toRet=day+", "+date+" "+month+" "+year+" "+hour+" GMT";
 			
 			return toRet;
 		}
