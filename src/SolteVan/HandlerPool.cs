@@ -9,8 +9,8 @@ using MelroRioHTTPServerConfigLib;
 namespace SolteVan{
 public class HandlerPool{
 private Hashtable Handlers;
-private Control C;
-private ConfigLib c;
+private Control Info;
+private ConfigLib Config;
 private Logger Log;
 private bool IsRemoteMonitorListenerRunning;
 private bool IsPoolRunning;
@@ -22,7 +22,7 @@ public HandlerPool(Control c){
 IsPoolRunning=false;
 IsRemoteMonitorListenerRunning=false;
 Handlers=new Hashtable();
-C=c;
+Info=c;
 Log=new Logger(Application.StartupPath+"/log/","Pool",2000000);
 Log.StartLogger();
 Log.Add(@"###################################################################################",LogType.Info);
@@ -46,43 +46,40 @@ public int LoadPool(string path,string file){
 //load config with my lib
 Log.Add("Pool - Loading Config...",LogType.Info);
 Log.GetAndCleanAllNew();
-c=new ConfigLib(path,file);
-c.LoadConfig();
+Config=new ConfigLib(path,file);
+Config.LoadConfig();
 Log.Add("Pool - ...Config Loaded",LogType.Info);
 Log.GetAndCleanAllNew();
 Log.Add("Pool - Applying config...",LogType.Info);
 
 Log.GetAndCleanAllNew();
 
-Log.Add("Pool - Setting PHP Cgi to "+c.PHPExePath,LogType.Info);
-if(File.Exists(c.PHPExePath)==false)
-Log.Add("Pool - PHP Cgi "+c.PHPExePath+" NOT FOUND!!!",LogType.Error);
-Log.Add("Pool - Setting LogPath to "+c.LogPath,LogType.Info);
-if(Directory.Exists(c.LogPath)==false)
-Log.Add("Pool - LogPath "+c.LogPath+" inexistant, created",LogType.Warning);
+Log.Add("Pool - Setting PHP Cgi to "+Config.PHPExePath,LogType.Info);
+if(File.Exists(Config.PHPExePath)==false)
+Log.Add("Pool - PHP Cgi "+Config.PHPExePath+" NOT FOUND!!!",LogType.Error);
+Log.Add("Pool - Setting LogPath to "+Config.LogPath,LogType.Info);
+if(Directory.Exists(Config.LogPath)==false)
+Log.Add("Pool - LogPath "+Config.LogPath+" inexistant, created",LogType.Warning);
 Log.GetAndCleanAllNew();
 // here set some pool data
-PHP.PHPExePath=c.PHPExePath;
-Logger.LogPath=c.LogPath;
+PHP.PHPExePath=Config.PHPExePath;
+Logger.LogPath=Config.LogPath;
 
 int pool=0;
 int site=0;
-string pippo="";
-foreach(SiteList sl in c.GetSitesGroupedByEndPoint())
+foreach(SiteList sl in Config.GetSitesGroupedByEndPoint())
 {
 foreach(Site s in sl){
-pippo+=s.Name+" "+s.IP+" "+s.Port+" "+s.Root+" "+s.Virtual+"\n";
 Log.Add("Pool - Site "+site+" added to pool "+pool+": "+s.Name+" "+s.IP+" "+s.Port+" "+s.Root+" "+s.Virtual+" "+s.Enabled,LogType.Info);
 site++;
 }
 Log.Add("Pool - Added "+site+" sites to Pool "+pool,LogType.Info);
 pool++;
 site=0;
-if(C==null)
+if(Info==null)
 Handlers[sl.GetSite(0).IP+":"+sl.GetSite(0).Port]=new WebServerHandler(sl);
 else
-Handlers[sl.GetSite(0).IP+":"+sl.GetSite(0).Port]=new WebServerHandler(C,sl);
-pippo="";
+Handlers[sl.GetSite(0).IP+":"+sl.GetSite(0).Port]=new WebServerHandler(Info,sl);
 }
 Log.Add("Pool - "+pool+" pool(s) added",LogType.Info);
 Log.Add("Pool - ...config applied",LogType.Info);
@@ -191,8 +188,8 @@ ListenSocket=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolTyp
 IPEndPoint localIPE; //ip and port where to bind the socket
 try{
 localIPE=new IPEndPoint(
-IPAddress.Parse(c.MonitorIP),
-int.Parse(c.MonitorPort));
+IPAddress.Parse(Config.MonitorIP),
+int.Parse(Config.MonitorPort));
 ListenSocket.Bind(localIPE);//bind socket
 Log.Add("Pool - Monitor Listener Socket bound to "+localIPE.ToString(),LogType.Info);
 }catch{
