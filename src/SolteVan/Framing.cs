@@ -76,7 +76,6 @@ namespace SolteVan
 			{
 				sizemsg=s.Receive(buffer, 0, Math.Min(s.Available, buffer.Length), SocketFlags.None);
 				res+=Encoding.UTF8.GetString(buffer, 0, sizemsg);
-				int l=res.Length;
 				Thread.Sleep(10);
 			}
 			return res;

@@ -87,7 +87,7 @@ while(Continue){
 try{
 sock=ListenSocket.Accept();
 Processor.OpenConnections++;
-DebugList.Add("LISTENER"+ID+"         - New Connection Accepted (ID="+((int)ID)+", "+Processor.OpenConnections+" Currently Open)",LogType.ExtendedInfo);
+DebugList.Add("LISTENER"+ID+"         - New Connection Accepted (ID="+ID+", "+Processor.OpenConnections+" Currently Open)",LogType.ExtendedInfo);
 Processor processor;
 if(LocalSites==null)
 processor=new Processor(sock,DebugList,ID,RootDir);
@@ -108,15 +108,15 @@ return DebugList;
 }
 public ArrayList GetAndClearDebugInfo(){
 ArrayList ris=new ArrayList();
-foreach(LogEntry of in DebugList.GetAndCleanAllNew())
-ris.Add(of.Msg);
+foreach(LogEntry le in DebugList.GetAndCleanAllNew())
+ris.Add(le.Msg);
 return ris;
 }
 
 public ArrayList GetAndClearDebugInfoLog(){
 ArrayList ris=new ArrayList();
-foreach(LogEntry of in DebugList.GetAndCleanAllNew())
-ris.Add(of);
+foreach(LogEntry le in DebugList.GetAndCleanAllNew())
+ris.Add(le);
 
 return ris;
 

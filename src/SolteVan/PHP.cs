@@ -68,9 +68,7 @@ php.RunProcess();
 
 
 StreamReader sr=new StreamReader(p.StandardOutput.BaseStream,System.Text.Encoding.UTF8);
-string s=sr.ReadToEnd();
-
-return s;
+return sr.ReadToEnd();
 //end of run php
 }
 }

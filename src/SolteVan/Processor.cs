@@ -228,18 +228,18 @@ namespace SolteVan
 		/// </summary>
 		public void SetRecHeaders()
 		{
-			string[] Sex;
+			string[] parts;
 
 			//the VALUE field can contain (in theory) multiple ':' args. set the value field, joining all args after the first one
 			foreach (string st in Headers)
 			{
-				Sex=st.Split(new char[]{':'});
-				string name=Sex[0];
+				parts=st.Split(new char[]{':'});
+				string name=parts[0];
 				string val="";
-				for ( int cnt=1 ; cnt < Sex.Length ; cnt++ )
+				for ( int cnt=1 ; cnt < parts.Length ; cnt++ )
 				{
-					val+=Sex[cnt];
-					if ( cnt < Sex.Length-1 )
+					val+=parts[cnt];
+					if ( cnt < parts.Length-1 )
 						val+=":";
 				}
 				if ( val.StartsWith(" ") )
@@ -528,13 +528,13 @@ namespace SolteVan
 		//metodo unico per mettere in socket dei messaggi intesi come stringhe
 		private long PutStringInSocket(string msg)
 		{
-			byte[] mmm=CurrentEncoding.GetBytes(msg);
+			byte[] bytes=CurrentEncoding.GetBytes(msg);
 			try
 			{
 				if ( CurrentSocket.Connected )
 				{
-					SentBytes+=(uint)mmm.Length;
-					return ( CurrentSocket.Send ( mmm , 0 , mmm.GetLength ( 0 ) , SocketFlags.None ) );
+					SentBytes+=(uint)bytes.Length;
+					return ( CurrentSocket.Send ( bytes , 0 , bytes.GetLength ( 0 ) , SocketFlags.None ) );
 				}
 				else
 				{
@@ -673,11 +673,11 @@ namespace SolteVan
 					else
 						vir="";
 
-					foreach(Site s in (IEnumerable)LocalList)
+					foreach(Site s in LocalList)
 					{
 						if(s.Enabled==false)
 							continue;
-						string toComp=(string)s.Virtual;
+						string toComp=s.Virtual;
 						if (toComp==vir)
 						{
 							RootDir=s.Root;
